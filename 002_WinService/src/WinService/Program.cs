@@ -1,0 +1,27 @@
+using System;
+using System.Diagnostics;
+using System.ServiceProcess;
+using log4net;
+
+namespace EDL.Factory.WinService
+{
+    static class Program
+    {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        static void Main()
+        {
+            Debugger.Launch();
+            try
+            {
+                ServiceBase[] ServicesToRun;
+                ServicesToRun = new ServiceBase[] { new EDLFactoryWinService() };
+                ServiceBase.Run(ServicesToRun);
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+}
