@@ -226,5 +226,30 @@ namespace EDL.Dispatching {
         , TIMETEST = 22       //Časový test. Zpráva se nezpracuje, jen se zavolá semafor.
         , INITIAL = 23        //INIT plnění
         , REQ_RESPONDENT_U = 24
+        //EDL: požadavky samotného EDL
+        , ActualizeFolder = 25
+        , CloseEdl = 26
+        , RecountEdl = 27
+        , EdlWait = 28
+        , ReonOff = 29
+        , AddEditCondition = 30
+        , Export2FinalizationToA7Error = 31
+        , AddEditSource = 32
+        , RequestCounted = 33
+        , SnapshotNext = 34
+        , SchValue = 35
+        , CloseCcCase = 36
+        , RecountCcCase = 37
+        , SaveCcCase = 38
+        , HistoryChange = 39
+        , CancelCcCase = 40
+        , StornoAccepted = 41
+        , TestSnapshotNext = 42
+        , ActualizePartnerInfo = 43
+        , AdEnd = 44
+        , SchUpdate = 45
+        , ActualizeGccAttr = 46
+        , ActualizeSubjectAttr = 47
+        , CreateAction = 48
     }
 }

@@ -417,7 +417,7 @@ namespace EDL.Factory.WinService
                     edlDb.SaveChanges();
                 }
                 log.Info(timeTestLog);
-                EdlDispatcher.SetRequest(mDb.dbESSRCB, gccToProcess.Distinct().ToList(), null, null, null, null, EdlRequestReason.TimeTest, "TimeTest");
+                EdlDispatcher.SetRequest(mDb.dbESSRCB, gccToProcess.Distinct().ToList(), null, null, null, null, EdlRequestReason.TIMETEST, "TimeTest");
                 EssFolders.CheckFrozenSemaphoresDaily(mDb.dbESSRCB);
             }
         }

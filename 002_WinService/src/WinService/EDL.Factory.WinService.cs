@@ -8,11 +8,10 @@ using System.Runtime.CompilerServices;
 using System.ServiceProcess;
 using System.Threading;
 using EDL.DbModel;
-using EDL.DbModel.Corporate;
 using EDL.Dispatching;
 using log4net;
-using RB.Isor.Common.Lists;
-using RB.Isor.Common.Services;
+using NORSATIX.Isor.Common.Lists;
+using NORSATIX.Isor.Common.Services;
 
 namespace EDL.Factory.WinService
 {
@@ -32,7 +31,7 @@ namespace EDL.Factory.WinService
         protected int mMonthsFromMaturity;
         protected int mMonthsFromCreate;
 
-        protected DbModel.Db mDb;
+        protected Db mDb;
 
         private System.ComponentModel.IContainer components = null;
         #endregion
@@ -49,7 +48,7 @@ namespace EDL.Factory.WinService
             try
             {
                 //load connections
-                mDb = new DbModel.Db();
+                mDb = new Db();
 
                 //mWinServiceDelay
                 string lWinServiceDelay = ConfigurationManager.AppSettings["WinServiceDelay"];

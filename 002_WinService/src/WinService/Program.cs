@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.ServiceProcess;
 using log4net;
 
+[assembly: log4net.Config.XmlConfigurator(Watch = true)]
+
 namespace EDL.Factory.WinService
 {
     static class Program
@@ -12,7 +14,7 @@ namespace EDL.Factory.WinService
         /// </summary>
         static void Main()
         {
-            Debugger.Launch();
+            if (Type.GetType("Mono.Runtime") == null) Debugger.Launch();
             try
             {
                 ServiceBase[] ServicesToRun;

@@ -1,7 +1,7 @@
 using cz.belletix.db;
 using cz.belletix.isor.Utils;
 using cz.belletix.ISRCorporateBase;
-using RB.Isor.Common.Services;
+using NORSATIX.Isor.Common.Services;
 using System;
 using System.Collections.Generic;
 using System.Configuration;

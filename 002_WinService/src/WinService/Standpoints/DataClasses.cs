@@ -19,13 +19,13 @@ namespace EDL.Factory.WinService
         public string EssFolderCode;
         public long EssProcedureId;
 
-        public decimal VeldalixLimitExistingEUR;
-        public decimal VeldalixLimitChangeEUR;
-        public decimal VeldalixLimitNewEUR;
+        public decimal RbiLimitExistingEUR;
+        public decimal RbiLimitChangeEUR;
+        public decimal RbiLimitNewEUR;
 
         public string RatingARL;
         public decimal CreditPolicyEUR;
-        public decimal VeldalixArlEUR;
+        public decimal RbiArlEUR;
 
         public string InhiLomo;
         public DateTime? ApprovalDate;

@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 
-using DBLib;
+using cz.belletix.db;
 
 
-using RB.Isor.Common.Services;
-using RB.Isor.Common.Lists;
+using NORSATIX.Isor.Common.Services;
+using NORSATIX.Isor.Common.Lists;
 
 namespace EDL.Factory.WinService
 {
@@ -50,11 +50,11 @@ namespace EDL.Factory.WinService
         public string EssFolderCode;
         public long? EssProcedureId;
         public long? EssPrevProcedureId;
-        public decimal? VeldalixLimitExistingEUR;
-        public decimal? VeldalixLimitChangeEUR;
-        public decimal? VeldalixLimitNewEUR;
+        public decimal? RbiLimitExistingEUR;
+        public decimal? RbiLimitChangeEUR;
+        public decimal? RbiLimitNewEUR;
         public decimal? CreditPolicyEUR;
-        public decimal? VeldalixArlEUR;
+        public decimal? RbiArlEUR;
         public string InhiLomo;
         public DateTime? ApprovalDate;
         public DateTime? NextReviewDate;

@@ -140,6 +140,30 @@ namespace EDL.Factory.WinService
                 case EdlRequestReason.HistoryChange:
                 case EdlRequestReason.CancelCcCase:
                 case EdlRequestReason.StornoAccepted:
+                case EdlRequestReason.CREDIT_POLICY:
+                case EdlRequestReason.EDL_L:
+                case EdlRequestReason.EDL_U:
+                case EdlRequestReason.ESS_APPROVE:
+                case EdlRequestReason.ESS_ARL_U:
+                case EdlRequestReason.ESS_DEL:
+                case EdlRequestReason.ESS_LIMIT_CD:
+                case EdlRequestReason.ESS_LIMIT_DRAW:
+                case EdlRequestReason.ESS_LIMIT_MOVE:
+                case EdlRequestReason.ESS_LIMIT_U:
+                case EdlRequestReason.ESS_NEXT:
+                case EdlRequestReason.ESS_PARTNER_U:
+                case EdlRequestReason.ESS_START:
+                case EdlRequestReason.ESSK_DEL:
+                case EdlRequestReason.ESSK_ED:
+                case EdlRequestReason.ESSK_NAME:
+                case EdlRequestReason.ESSK_U:
+                case EdlRequestReason.FUSION:
+                case EdlRequestReason.REQ_REQ:
+                case EdlRequestReason.REQ_RESP:
+                case EdlRequestReason.SUBJECT:
+                case EdlRequestReason.TIMETEST:
+                case EdlRequestReason.INITIAL:
+                case EdlRequestReason.REQ_RESPONDENT_U:
                     return true;
 
                 case EdlRequestReason.TestSnapshotNext:
@@ -188,6 +212,30 @@ namespace EDL.Factory.WinService
                 case EdlRequestReason.CancelCcCase:
                 case EdlRequestReason.CreateAction:
                 case EdlRequestReason.StornoAccepted:
+                case EdlRequestReason.CREDIT_POLICY:
+                case EdlRequestReason.EDL_L:
+                case EdlRequestReason.EDL_U:
+                case EdlRequestReason.ESS_APPROVE:
+                case EdlRequestReason.ESS_ARL_U:
+                case EdlRequestReason.ESS_DEL:
+                case EdlRequestReason.ESS_LIMIT_CD:
+                case EdlRequestReason.ESS_LIMIT_DRAW:
+                case EdlRequestReason.ESS_LIMIT_MOVE:
+                case EdlRequestReason.ESS_LIMIT_U:
+                case EdlRequestReason.ESS_NEXT:
+                case EdlRequestReason.ESS_PARTNER_U:
+                case EdlRequestReason.ESS_START:
+                case EdlRequestReason.ESSK_DEL:
+                case EdlRequestReason.ESSK_ED:
+                case EdlRequestReason.ESSK_NAME:
+                case EdlRequestReason.ESSK_U:
+                case EdlRequestReason.FUSION:
+                case EdlRequestReason.REQ_REQ:
+                case EdlRequestReason.REQ_RESP:
+                case EdlRequestReason.SUBJECT:
+                case EdlRequestReason.TIMETEST:
+                case EdlRequestReason.INITIAL:
+                case EdlRequestReason.REQ_RESPONDENT_U:
                     return false;
                 default:
                     throw new InvalidOperationException(string.Format("Unknown request reason '{0}'.", reason));
