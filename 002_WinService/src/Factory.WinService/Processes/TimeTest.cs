@@ -6,6 +6,19 @@ namespace EDL.Factory.WinService
 {
 	public class TimeTest
 	{
+		/// <summary>
+		/// Under Mono the first use of HttpRuntime switches ConfigurationManager to the configuration of System.Web,
+		/// which does not read the service's config file: the service's configuration is put back.
+		/// </summary>
+		static TimeTest()
+		{
+			var configSystem = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+			object serviceConfig = configSystem == null ? null : configSystem.GetValue(null);
+			System.Web.HttpRuntime.Cache.Get("TimeTestDate");
+			if (serviceConfig != null)
+				configSystem.SetValue(null, serviceConfig);
+		}
+
 		internal static bool RunTimeTestToday(DBLib db)
 		{
 			object timeTest = System.Web.HttpRuntime.Cache.Get("TimeTestDate");
