@@ -15,9 +15,6 @@ namespace EdlModel
 
         public DbSet<LimitVersion> LimitVersions { get; set; }
         public DbSet<LimitVersionChangeState> LimitVersionChangeStates { get; set; }
-        public DbSet<EdlLimitVDrawdownVRel> EdlLimitVDrawdownVRels { get; set; }
-        public DbSet<DrawdownVersion> DrawdownVersions { get; set; }
-        public DbSet<EdlPartner> EdlPartners { get; set; }
         public DbSet<DispatchingQueue> DispatchingQueues { get; set; }
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
