@@ -10,6 +10,7 @@ namespace EDL.Tests
     public class EDLFactoryTests
     {
         private readonly Db db;
+        private int cnt;
 
         public EDLFactoryTests()
         {
@@ -17,11 +18,10 @@ namespace EDL.Tests
             db = new Db();
         }
 
-        private void Process(int times = 1)
+        /// <summary>One loop of the service: the next queued request, with the count the service keeps.</summary>
+        private void Process()
         {
-            int cnt = 0;
-            for (int i = 0; i < times; i++)
-                new EDLFactory(db).ExecuteNextRequest(ref cnt);
+            new EDLFactory(db).ExecuteNextRequest(ref cnt);
         }
 
         private static DataRow CurrentLimit()
@@ -154,12 +154,11 @@ namespace EDL.Tests
             Queue("ESS_NEXT");
             using (var semaphores = new SemaphoreCalls())
             {
-                int cnt = 0;
-                new EDLFactory(db).ExecuteNextRequest(ref cnt);
+                Process();
                 Assert.Equal("GCC Id=100 not found in LM!", TestDb.Value("SELECT error_msg FROM edl_apu.dispatching_queue WHERE request_state_id = 3"));
                 Assert.Equal("edl-admin@localhost", TestDb.Value("SELECT recipients FROM essrcb.mail_outbox WHERE body LIKE '%GCC Id=100 not found in LM!%'"));
 
-                new EDLFactory(db).ExecuteNextRequest(ref cnt);
+                Process();
                 Assert.Equal(0, cnt);
                 Assert.Equal(4, CurrentLimit()["audit_state_id"]);
                 Assert.Contains("GCC/FROZEN/100", semaphores.Calls);
