@@ -15,12 +15,12 @@ namespace EDL.DbModel.Repository
         /// </summary>
         public static List<DispatchingQueue> GetNextWaiting(EdlEntities ctx)
         {
-            var waiting = ctx.DispatchingQueues.Where(q => q.RequestStateId == REQUEST_STATE_NEW);
-            var first = waiting.OrderBy(q => q.RequestDate).ThenBy(q => q.IdQueue).FirstOrDefault();
+            var waiting = ctx.DispatchingQueues.Where(q => q.RequestStateId == REQUEST_STATE_NEW).OrderBy(q => q.RequestDate).ThenBy(q => q.IdQueue);
+            var first = waiting.FirstOrDefault();
             if (first == null)
                 return new List<DispatchingQueue>();
 
-            var list = waiting.Where(q => q.GccId == first.GccId).OrderBy(q => q.RequestDate).ThenBy(q => q.IdQueue).ToList();
+            var list = waiting.Where(q => q.GccId == first.GccId).ToList();
             list.ForEach(q => q.RequestStateId = REQUEST_STATE_INPROCESS);
             return list;
         }
