@@ -71,12 +71,17 @@ namespace EDL.Tests
         {
             string dir = Start("abc");
             WaitForLog(dir, "MailTo: edl-admin@localhost");
-            Thread.Sleep(1000);
+            string recipients = null;
+            for (int i = 0; i < 300 && recipients == null; i++)
+            {
+                Thread.Sleep(100);
+                recipients = TestDb.Value("SELECT recipients FROM essrcb.mail_outbox WHERE body LIKE '%WinService Delay must be integer number value.%'");
+            }
             string log = Stop(dir);
 
             Assert.Contains("WinService Delay must be integer number value.", log);
             Assert.DoesNotContain("--- SeviceMain started ---", log);
-            Assert.Equal("edl-admin@localhost", TestDb.Value("SELECT recipients FROM essrcb.mail_outbox WHERE body LIKE '%WinService Delay must be integer number value.%'"));
+            Assert.Equal("edl-admin@localhost", recipients);
         }
     }
 }
