@@ -26,17 +26,23 @@ namespace EDL.Tests
             return dir;
         }
 
-        private static string WaitForLog(string dir, string text)
+        /// <summary>Reads until the value is there, for up to 30 seconds, and gives it.</summary>
+        private static string WaitFor(string what, Func<string> read)
         {
-            string file = Path.Combine(dir, "logs", "EDL.Factory.WinService.log");
             for (int i = 0; i < 300; i++)
             {
-                string log = File.Exists(file) ? File.ReadAllText(file) : "";
-                if (log.Contains(text))
-                    return log;
+                string value = read();
+                if (value != null)
+                    return value;
                 Thread.Sleep(100);
             }
-            throw new TimeoutException("The service did not log: " + text);
+            throw new TimeoutException("The service did not " + what);
+        }
+
+        private static void WaitForLog(string dir, string text)
+        {
+            string file = Path.Combine(dir, "logs", "EDL.Factory.WinService.log");
+            WaitFor("log: " + text, () => File.Exists(file) && File.ReadAllText(file).Contains(text) ? text : null);
         }
 
         /// <summary>Sends the service its stop signal, waits for it to end and gives its log.</summary>
@@ -71,12 +77,7 @@ namespace EDL.Tests
         {
             string dir = Start("abc");
             WaitForLog(dir, "MailTo: edl-admin@localhost");
-            string recipients = null;
-            for (int i = 0; i < 300 && recipients == null; i++)
-            {
-                Thread.Sleep(100);
-                recipients = TestDb.Value("SELECT recipients FROM essrcb.mail_outbox WHERE body LIKE '%WinService Delay must be integer number value.%'");
-            }
+            string recipients = WaitFor("mail its error", () => TestDb.Value("SELECT recipients FROM essrcb.mail_outbox WHERE body LIKE '%WinService Delay must be integer number value.%'"));
             string log = Stop(dir);
 
             Assert.Contains("WinService Delay must be integer number value.", log);
