@@ -61,6 +61,18 @@ namespace EDL.Tests
             }
         }
 
+        [Fact]
+        public void ExecuteNextRequest_AFailedSemaphoreCall_DoesNotStopTheOthers()
+        {
+            EdlDispatcher.SetRequest(TestDb.Db, new List<long> { 100 }, null, 500, 50, null, EdlRequestReason.ESS_APPROVE, "tester");
+            using (var semaphores = new SemaphoreCalls(1))
+            {
+                Process();
+
+                Assert.Equal(new[] { "FOLDER/OK/50", "GCC/OK/100" }, semaphores.Calls.OrderBy(c => c));
+            }
+        }
+
         private static void Queue(string reason)
         {
             TestDb.Exec(@"INSERT INTO edl_apu.dispatching_queue (gcc_id, request_reason, request_type, request_date, change_source, request_state_id)

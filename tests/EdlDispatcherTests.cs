@@ -55,6 +55,17 @@ namespace EDL.Tests
         }
 
         [Fact]
+        public void SetRequest_AFailedSemaphoreCall_DoesNotStopTheOthers()
+        {
+            using (var semaphores = new SemaphoreCalls(1))
+            {
+                EdlDispatcher.SetRequest(TestDb.Db, new List<long> { 100, 110 }, null, null, null, null, EdlRequestReason.TIMETEST, "TimeTest");
+
+                Assert.Equal(new[] { "GCC/NONE/100", "GCC/NONE/110" }, semaphores.Calls.OrderBy(c => c));
+            }
+        }
+
+        [Fact]
         public void SetRequest_WithoutTheReceiver_StillQueuesLogsTheProblemAndEmptiesTheSemaphores()
         {
             var logged = new MemoryAppender();

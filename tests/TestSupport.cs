@@ -48,13 +48,14 @@ namespace EDL.Tests
         }
     }
 
-    /// <summary>Receives the semaphore calls at the tests' EDLSemaphorStateUrl, as "actionCode/semaphorState/objectId".</summary>
+    /// <summary>Receives the semaphore calls at the tests' EDLSemaphorStateUrl, as "actionCode/semaphorState/objectId";
+    /// the first failFirst of them are answered 500.</summary>
     public sealed class SemaphoreCalls : IDisposable
     {
         public readonly ConcurrentQueue<string> Calls = new ConcurrentQueue<string>();
         private readonly HttpListener listener = new HttpListener();
 
-        public SemaphoreCalls()
+        public SemaphoreCalls(int failFirst = 0)
         {
             listener.Prefixes.Add("http://127.0.0.1:8090/");
             listener.Start();
@@ -67,7 +68,7 @@ namespace EDL.Tests
                         var ctx = listener.GetContext();
                         var q = ctx.Request.QueryString;
                         Calls.Enqueue(q["actionCode"] + "/" + q["semaphorState"] + "/" + q["objectId"]);
-                        ctx.Response.StatusCode = 200;
+                        ctx.Response.StatusCode = Calls.Count > failFirst ? 200 : 500;
                         ctx.Response.Close();
                     }
                 }

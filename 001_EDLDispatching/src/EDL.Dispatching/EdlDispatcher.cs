@@ -164,21 +164,21 @@ namespace EDL.Dispatching {
 							WHERE S.OP_GUID = @G";
             DataTable tSemafors = db.GetDataTable(sqlselect, par);
             string urls = System.Configuration.ConfigurationManager.AppSettings["EDLSemaphorStateUrl"];
-            try {
-                foreach (DataRow semafor in tSemafors.Rows) {
+            foreach (DataRow semafor in tSemafors.Rows) {
 
-                    logText.AppendFormat("\n ?actionCode={1}&semaphorState={2}&objectId={3}",
-                    semaforGuid, semafor["ACTION_CODE"], semafor["STATE_CODE"], semafor["ID_OBJECT"]);
+                logText.AppendFormat("\n ?actionCode={1}&semaphorState={2}&objectId={3}",
+                semaforGuid, semafor["ACTION_CODE"], semafor["STATE_CODE"], semafor["ID_OBJECT"]);
 
+                try {
                     System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(
                         string.Format("{0}?actionCode={1}&semaphorState={2}&objectId={3}",
                             urls, semafor["ACTION_CODE"], semafor["STATE_CODE"], semafor["ID_OBJECT"]));
                     using (System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)request.GetResponse()) {
                     }
+                } catch (Exception ex) {
+                    log.Error("Problem web service url " + urls, ex);
+                    dispLog.Error("Problem web service url " + urls, ex);
                 }
-            } catch (Exception ex) {
-                log.Error("Problem web service url " + urls, ex);
-                dispLog.Error("Problem web service url " + urls, ex);
             }
 
             par = new ParameterCollection(db);

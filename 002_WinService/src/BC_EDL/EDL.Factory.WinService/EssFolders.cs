@@ -412,20 +412,20 @@ WHERE LL.IDDOCUMENTITEM = (SELECT MAX(L.IDDOCUMENTITEM) FROM ID_CORPLIMITPROPERT
             DataTable elData = db.GetDataTable(elSql, vParameterCollection);
             string semaforUrl = System.Configuration.ConfigurationManager.AppSettings["EDLSemaphorStateUrl"];
 
-            try
+            foreach (DataRow rd in elData.Rows)
             {
-                foreach (DataRow rd in elData.Rows)
+                vDB.AppendFormat("\n ?actionCode={1}&semaphorState={2}&objectId={3}", semaforGuid, rd["ACTION_CODE"], rd["STATE_CODE"], rd["ID_OBJECT"]);
+                try
                 {
-                    vDB.AppendFormat("\n ?actionCode={1}&semaphorState={2}&objectId={3}", semaforGuid, rd["ACTION_CODE"], rd["STATE_CODE"], rd["ID_OBJECT"]);
                     HttpWebRequest req = (HttpWebRequest)WebRequest.Create(string.Format("{0}?actionCode={1}&semaphorState={2}&objectId={3}", semaforUrl, rd["ACTION_CODE"], rd["STATE_CODE"], rd["ID_OBJECT"]));
                     using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                     {
                     }
                 }
-            }
-            catch (WebException ex)
-            {
-                log.Error(ex);
+                catch (WebException ex)
+                {
+                    log.Error(ex);
+                }
             }
 
             vParameterCollection = new ParameterCollection(db);
