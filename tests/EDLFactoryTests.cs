@@ -131,6 +131,22 @@ namespace EDL.Tests
         }
 
         [Fact]
+        public void ExecuteNextRequest_SeveralNewEssLimits_OnlyOneTakesOverTheFictionalLimit()
+        {
+            TestDb.Exec("UPDATE essrcb.rm_documentitem SET iddocumentitemstatetype = 4 WHERE iddocumentitem = 2000");
+            Queue("ESS_DEL");
+            Process();
+
+            TestDb.Exec(@"UPDATE essrcb.rm_documentitem SET iddocumentitemstatetype = 1 WHERE iddocumentitem = 2000;
+                INSERT INTO essrcb.rm_documentitem VALUES (2002, 1000, 1, 1, 'EDL Beta');
+                INSERT INTO essrcb.id_corplimitproperty VALUES (2002, 7001, 'EDL Beta', 1, LOCALTIMESTAMP + interval '1 year', NULL, NULL, 100, NULL)");
+            Queue("ESS_APPROVE");
+            Process();
+
+            Assert.Equal("7000,7001", TestDb.Value("SELECT string_agg(limit_uid::text, ',' ORDER BY limit_uid) FROM edl_apu.limit_version WHERE snapshot_date IS NULL"));
+        }
+
+        [Fact]
         public void ExecuteNextRequest_EndsTheEdlOfADeletedEssLimit()
         {
             Queue("ESS_APPROVE");
@@ -155,6 +171,7 @@ namespace EDL.Tests
 
             Assert.Equal("0", TestDb.Value("SELECT COUNT(1) FROM edl_apu.limit_version WHERE snapshot_date IS NULL"));
             Assert.Equal("21", TestDb.Value("SELECT string_agg(snapshot_reason_id::text, ',') FROM edl_apu.limit_version"));
+            Assert.Equal("4", TestDb.Value("SELECT string_agg(DISTINCT request_state_id::text, ',') FROM edl_apu.dispatching_queue"));
         }
 
         [Fact]

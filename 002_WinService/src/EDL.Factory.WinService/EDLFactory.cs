@@ -67,6 +67,7 @@ namespace EDL.Factory.WinService
                             }
 
                             retval.Add(new CallSemaphores(req.GccId, null, string.Format("GCC {0} no limits", req.GccId)));
+                            req.SetProcessed();
 
                             return retval;
                         }
@@ -98,6 +99,7 @@ namespace EDL.Factory.WinService
                                     limit.EssFolderId = essEdl.EssFolderId;
                                     limit.FolderCode = essEdl.EssFolderCode;
                                     limit.LimitUid = essEdl.EssLimitUid;
+                                    fictionalLimit = null;
                                     req.AppendLog(string.Format("> EDL LimitVersionId {0} fictional", limit.LimitVersionId));
                                 }
                                 else
@@ -277,6 +279,7 @@ namespace EDL.Factory.WinService
                         }
 
                         log.DebugFormat("Performace point 090 of {0}", req.GccId);
+                        edlDb.SaveChanges();
                         req.SetProcessed();
 
                         log.Info(req.DetailedLog);
@@ -297,7 +300,6 @@ namespace EDL.Factory.WinService
                         req.SetError(ex.Message);
                         log.Info(req.DetailedLog);
                     }
-                    edlDb.SaveChanges();
                     log.DebugFormat("Performace point 099 of {0}", req.GccId);
                 }
             }
