@@ -98,7 +98,7 @@ namespace EdlModel
         public string SnapshotSource { get; set; }
 
         public ICollection<EdlLimitVDrawdownVRel> EdlLimitVDrawdownVRels { get; set; }
-        public ICollection<LimitVersionChangeState> LimitVersionChangeStates { get; set; }
+        public ICollection<LimitVersionChangeState> LimitVersionChangeStates { get; set; } = new List<LimitVersionChangeState>();
 
         public void AddLimitVersionState(EdlEntities ctx, LimitVersionChangeState state)
         {

@@ -367,7 +367,7 @@ namespace EDL.Factory.WinService
                                     {
                                         if (essFolderTimeTestInfo.LastApproveDate != null)
                                         {
-                                            if (essFolderTimeTestInfo.LastApproveDate < lastStartLimit)
+                                            if (essFolderTimeTestInfo.LastApproveDate < lastApproveLimit)
                                             {
                                                 //druha fáze (neexistuje existující procedura se zadaným stavem a vytvořena více jak 4 měsíce)
                                                 if (!essLimitTimeTestInfo.ExistTask)

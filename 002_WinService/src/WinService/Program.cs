@@ -14,15 +14,18 @@ namespace EDL.Factory.WinService
         /// </summary>
         static void Main()
         {
+#if DEBUG
             if (Type.GetType("Mono.Runtime") == null) Debugger.Launch();
+#endif
             try
             {
                 ServiceBase[] ServicesToRun;
                 ServicesToRun = new ServiceBase[] { new EDLFactoryWinService() };
                 ServiceBase.Run(ServicesToRun);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogManager.GetLogger("EDLWinService").Error(ex);
             }
         }
     }

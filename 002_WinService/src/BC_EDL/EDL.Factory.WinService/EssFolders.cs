@@ -271,9 +271,9 @@ WHERE DIX.EDLID IN ({0})";
                         if (sg != null && sg.Id > 0)
                             groupId = (long)sg.Id;
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        
+                        log.Error(ex);
                     }
 
 
