@@ -32,7 +32,6 @@ namespace EDL.DbModel.Repository
         {
             var limit = ctx.LimitVersions.Find(limitVersionId);
             var snapshot = Copy(limit);
-            snapshot.LimitVersionChangeStates = new List<LimitVersionChangeState>();
             snapshot.EdlLimitVDrawdownVRels = limit.EdlLimitVDrawdownVRels.Select(r =>
             {
                 var rel = Copy(r);
