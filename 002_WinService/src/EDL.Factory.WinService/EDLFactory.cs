@@ -374,14 +374,14 @@ namespace EDL.Factory.WinService
                                                 {
                                                     drw.DrawdownVersionStateId = 2;
                                                     timeTestLog.AppendFormat(" -- deactivated by not exists task");
-                                                    gccToProcess.Add((long)limit.GccId);
+                                                    gccToProcess.Add(limit.GccId);
                                                 }
                                                 //treti faze (existuje existující procedura se zadaným stavem a vytvořena před více jak 8 měsíci a probíhá druhé kolečko)
                                                 else if (essLimitTimeTestInfo.MaturityDate != null && essLimitTimeTestInfo.MaturityDate < maturityLimit)
                                                 {
                                                     drw.DrawdownVersionStateId = 2;
                                                     timeTestLog.AppendFormat(" -- deactivated by maturity {0}", essLimitTimeTestInfo.MaturityDate);
-                                                    gccToProcess.Add((long)limit.GccId);
+                                                    gccToProcess.Add(limit.GccId);
                                                 }
                                             }
                                         }
@@ -392,7 +392,7 @@ namespace EDL.Factory.WinService
                                                 //druha fáze a dále (neexistuje schválená procedura vytvořena více jak 4 měsíce)
                                                 drw.DrawdownVersionStateId = 2;
                                                 timeTestLog.AppendFormat(" -- deactivated by start procedure {0}", essFolderTimeTestInfo.LastStartDate);
-                                                gccToProcess.Add((long)limit.GccId);
+                                                gccToProcess.Add(limit.GccId);
                                             }
                                         }
                                     }
@@ -403,13 +403,13 @@ namespace EDL.Factory.WinService
                                         {
                                             drw.DrawdownVersionStateId = 2;
                                             timeTestLog.AppendFormat(" -- deactivated by last approve {0}{1}", essFolderTimeTestInfo.LastApproveDate, essLimitTimeTestInfo.ExistTask ? "" : " and not exists task");
-                                            gccToProcess.Add((long)limit.GccId);
+                                            gccToProcess.Add(limit.GccId);
                                         }
                                         else if (essLimitTimeTestInfo.MaturityDate != null && essLimitTimeTestInfo.MaturityDate < maturityLimit)
                                         {
                                             drw.DrawdownVersionStateId = 2;
                                             timeTestLog.AppendFormat(" -- deactivated by maturity {0}", essLimitTimeTestInfo.MaturityDate);
-                                            gccToProcess.Add((long)limit.GccId);
+                                            gccToProcess.Add(limit.GccId);
                                         }
                                     }
                                 }
