@@ -653,9 +653,9 @@ namespace EDL.Factory.WinService
             }
 
 
-            foreach(var idPartner in essProcedures.Where(e => string.IsNullOrEmpty(e.EssFolderCode) && e.Gcc != null).Select(e => e.Gcc.GccId).Distinct())
+            foreach(var idGcc in essProcedures.Where(e => string.IsNullOrEmpty(e.EssFolderCode) && e.Gcc != null).Select(e => e.Gcc.GccId).Distinct())
             {
-                var drawing = essProcedures.Where(e => string.IsNullOrEmpty(e.EssFolderCode) && e.Gcc != null && e.Gcc.GccId == idPartner).First();
+                var drawing = essProcedures.Where(e => string.IsNullOrEmpty(e.EssFolderCode) && e.Gcc != null && e.Gcc.GccId == idGcc).First();
                 var edlDrawing = new EdlLimitVDrawdownVRel
                 {
                     DrawdownVersions = new System.Collections.Generic.List<DrawdownVersion>(),

@@ -401,7 +401,7 @@ WHERE LL.IDDOCUMENTITEM = (SELECT MAX(L.IDDOCUMENTITEM) FROM ID_CORPLIMITPROPERT
         private static void SendSemaphores(DBLib db, string gccId, string semaforGuid)
         {
 
-            StringBuilder vDB = new StringBuilder();
+            StringBuilder logText = new StringBuilder();
 
             ParameterCollection vParameterCollection = new ParameterCollection(db);
             vParameterCollection.AddString("G", semaforGuid);
@@ -414,7 +414,7 @@ WHERE LL.IDDOCUMENTITEM = (SELECT MAX(L.IDDOCUMENTITEM) FROM ID_CORPLIMITPROPERT
 
             foreach (DataRow rd in elData.Rows)
             {
-                vDB.AppendFormat("\n ?actionCode={1}&semaphorState={2}&objectId={3}", semaforGuid, rd["ACTION_CODE"], rd["STATE_CODE"], rd["ID_OBJECT"]);
+                logText.AppendFormat("\n ?actionCode={1}&semaphorState={2}&objectId={3}", semaforGuid, rd["ACTION_CODE"], rd["STATE_CODE"], rd["ID_OBJECT"]);
                 try
                 {
                     HttpWebRequest req = (HttpWebRequest)WebRequest.Create(string.Format("{0}?actionCode={1}&semaphorState={2}&objectId={3}", semaforUrl, rd["ACTION_CODE"], rd["STATE_CODE"], rd["ID_OBJECT"]));
@@ -431,7 +431,7 @@ WHERE LL.IDDOCUMENTITEM = (SELECT MAX(L.IDDOCUMENTITEM) FROM ID_CORPLIMITPROPERT
             vParameterCollection = new ParameterCollection(db);
             vParameterCollection.AddString("G", semaforGuid);
             db.ExecuteNonQuery("DELETE FROM EDL_SHOW_STATE WHERE OP_GUID = @G", vParameterCollection);
-            log.InfoFormat("CallSemafors semaforGuid({0}){1}", semaforGuid,vDB.ToString());
+            log.InfoFormat("CallSemafors semaforGuid({0}){1}", semaforGuid,logText.ToString());
         }
 
         private static List<EssLimitInfo> GetPartnerProcedureLimits(DBLib db, long idPartner, long vIdLimitDoc, long vIdRatingDoc)
